@@ -1,0 +1,90 @@
+namespace SolvaRio
+{
+    using System;
+    using System.Collections.ObjectModel;
+    using System.IO;
+    using System.IO.IsolatedStorage;
+    using System.Linq;
+    using System.Text;
+
+    public class Utl
+    {
+        private static readonly ReadOnlyCollection<string> _waitAndHandshakeAfterUploadingDeices = new ReadOnlyCollection<string>(new string[] { "VS-1616D", "VS-1616DN", "VS-1616DT", "VS-3232D", "VS-3232DN", "VS-6464DN", "VS-1616DN-EM", "VS-3232DN-EM", "VS-6464DN-EM" });
+        private static readonly ReadOnlyCollection<string> _waitToUpgradeOKAfterUploadingDeices = new ReadOnlyCollection<string>(new string[] { "VS-88UT", "VS-88UT-RC" });
+
+        public static bool IsWaitAndHandshakeAfterUploadingDevice(string modelName)
+        {
+            bool flag = false;
+            if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitAndHandshakeAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        public static bool IsWaitToUpgradeOKAfterUploadingDevice(string modelName)
+        {
+            bool flag = false;
+            if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitToUpgradeOKAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        public static void IsolatedStorageSet(string path, string value)
+        {
+            try
+            {
+                IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForAssembly();
+                IsolatedStorageFileStream stream = new IsolatedStorageFileStream(path, FileMode.Create, store);
+                StreamWriter writer = new StreamWriter(stream);
+                writer.WriteLine(value);
+                writer.Flush();
+                writer.Close();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static string IsolatedStorageGet(string path)
+        {
+            string str;
+            try
+            {
+                StringBuilder sb = new StringBuilder();
+                IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForAssembly();
+                IsolatedStorageFileStream stream = new IsolatedStorageFileStream(path, FileMode.OpenOrCreate, store);
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    if (reader != null)
+                    {
+                        while (!reader.EndOfStream)
+                        {
+                            sb.Append(reader.ReadLine());
+                        }
+                    }
+                    reader.Close();
+                }
+                str = sb.ToString();
+            }
+            catch (Exception)
+            {
+                str = string.Empty;
+            }
+            return str;
+        }
+
+        public static string GetFileNameWithDeviceSubderictory(string fileName)
+        {
+            string str = fileName;
+            if (fileName.Contains("\\"))
+            {
+                string[] source = fileName.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                str = Enumerable.LastOrDefault<string>(source);
+            }
+            return str;
+        }
+    }
+}
