@@ -6,6 +6,7 @@ namespace SolvaRio
     using System.Text;
     using System.Threading;
     using System.Timers;
+    using static SolvaRio;
 
     internal class FenvitixUploader
     {

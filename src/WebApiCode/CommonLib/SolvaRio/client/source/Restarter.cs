@@ -3,6 +3,7 @@ namespace SolvaRio
     using KComm.Connections;
     using System;
     using System.Threading;
+    using static SolvaRio;
 
     internal class Restarter
     {
