@@ -91,7 +91,7 @@ namespace SolvaRio.Tests
         /// </summary>
         public static void MakePackage(string name, string packet, string advancedParams, Dictionary<string, byte[]> files)
         {
-            using (ZipArchive zip = ZipFile.Open(name, ZipArchiveMode.Create))
+            using (ZipArchive zip = new ZipArchive(File.Create(name), ZipArchiveMode.Create))
             {
                 foreach (KeyValuePair<string, byte[]> file in files)
                 {

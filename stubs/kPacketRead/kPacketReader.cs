@@ -118,7 +118,7 @@ namespace kPacketRead
                 foreach (string name in fileNames)
                 {
                     string path = GetFilePath(name);
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                     zip.GetEntry(name).ExtractToFile(path, true);
                 }
             }
