@@ -11,7 +11,7 @@ namespace KComm
         /// <summary>
         /// The log file, in the temporary folder.
         /// </summary>
-        public static readonly string LogFile = Path.Combine(Path.GetTempPath(), "KComm.log");
+        private static readonly string LogFile = Path.Combine(Path.GetTempPath(), "KComm.log");
 
         /// <summary>
         /// Appends a time-stamped line to the log file.
