@@ -169,12 +169,7 @@ namespace KComm.Connections
         /// <returns>The reply, or "" when none came.</returns>
         public string SendWaitResponse(string cmd, string expected, long timeoutSec)
         {
-            lock (_replies)
-            {
-                _replies.Clear();
-            }
-            Send(cmd);
-            return WaitReply(expected, timeoutSec);
+            return WriteWaitReply(Encoding.ASCII.GetBytes(cmd), expected, timeoutSec);
         }
 
         /// <summary>
@@ -238,12 +233,7 @@ namespace KComm.Connections
                 answer = "";
                 for (int i = 0; i <= retryNum && !answer.Contains(" OK"); i++)
                 {
-                    lock (_replies)
-                    {
-                        _replies.Clear();
-                    }
-                    Write(bytes.ToArray());
-                    answer = WaitReply("@" + packet.ToString("D4"), timeoutSec);
+                    answer = WriteWaitReply(bytes.ToArray(), "@" + packet.ToString("D4"), timeoutSec);
                 }
 
                 if (!answer.Contains(" OK"))
@@ -324,6 +314,19 @@ namespace KComm.Connections
                 Monitor.PulseAll(_replies);
             }
             ReceivedEvent?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Writes the bytes and waits for their answer: a reply that came before is not it.
+        /// </summary>
+        private string WriteWaitReply(byte[] bytes, string expected, long timeoutSec)
+        {
+            lock (_replies)
+            {
+                _replies.Clear();
+            }
+            Write(bytes);
+            return WaitReply(expected, timeoutSec);
         }
 
         /// <summary>
