@@ -1,6 +1,7 @@
 namespace SolvaRio.Tests
 {
     using KComm;
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
@@ -34,6 +35,15 @@ namespace SolvaRio.Tests
                 Assert.Equal(other, run.Stored("job3.txt"));
                 Assert.Equal(new[] { "#LDFW 2000", "#UPGRADE", "#FCT-ARM9-ERASE", "#FCT-ARM9-LOAD 400", "#LOAD job3.txt,700" },
                              run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?"));
+
+                // A file system that the device fails to format gets no file; the next upload formats it again.
+                run.Uploader.ForceFormat = true;
+                run.Device.FailingCommand = "format";
+                Assert.Equal("Error formatting file system.", run.Upload("job3.txt").Value);
+                Assert.Equal("#format", run.Device.Commands.Last());
+                run.Device.FailingCommand = null;
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job3.txt").Key);
+                Assert.Equal(new[] { "#format", "#LOAD job3.txt,700" }, run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?").TakeLast(2));
             }
         }
 
@@ -47,7 +57,7 @@ namespace SolvaRio.Tests
                 Dictionary<string, byte[]> files = new[] { "VS-1616D.fwh", "main.fpga", "keys.kbd", "audio.dnt", "wing.rpkgs", "linux.img", "karaf.tar.gz", "karafs.tgz" }
                     .ToDictionary(x => x, x => Encoding.ASCII.GetBytes(x.PadRight(300, '*')));
                 files["HTTP/index.html"] = Encoding.ASCII.GetBytes(new string('h', 1000));
-                int crc = new KCRC(0).ComputeChecksum(files["main.fpga"]);
+                Func<string, int> crc = name => new KCRC(0).ComputeChecksum(files[name]);
                 string packet = "models=VS-1616D,VS-3232D\nfsformat=1\nload_done=1\nsleep_between_files=0\npacket_size=200\n" +
                                 "file=VS-1616D.fwh,RPKG\nfile=main.fpga,FPGA\nfile=keys.kbd,KEYBOARD\nfile=audio.dnt,DANTE\nfile=wing.rpkgs,RPKGS\n" +
                                 "file=linux.img,ARM9\nfile=karaf.tar.gz,KARF\nfile=karafs.tgz,KARFS\nfile=HTTP/index.html,UNKNOWN\n" +
@@ -60,11 +70,11 @@ namespace SolvaRio.Tests
                 Assert.Equal("This Firmware cannot be uploaded with this type of Connection", run.Upload("job4-avoid.kpt").Value);
                 Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job4.kpt").Key);
 
-                Assert.Equal(new[] { "#format", "#LDFW 300", "#UPGRADE", "#LDFPGA 300," + crc + ",1,True", "#LDKB keys.kbd,300", "#UPGRADE",
-                                     "#LDDANTE 300", "#LDFWS 300,", "#UPGRADES", "#FCT-ARM9-ERASE 0,8,1", "#FCT-ARM9-LOAD 300,0x20000,1",
-                                     "#LDMF 300,", "#LDMFS 300,", "#MKDIR HTTP", "#LOAD HTTP/index.html,1000", "#LOAD-DONE" },
-                             run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?")
-                                                .Select(x => x.StartsWith("#LDFWS") || x.StartsWith("#LDMF") ? x.Substring(0, x.IndexOf(',') + 1) : x));
+                Assert.Equal(new[] { "#format", "#LDFW 300", "#UPGRADE", "#LDFPGA 300," + crc("main.fpga") + ",1,0", "#LDKB keys.kbd,300", "#UPGRADE",
+                                     "#LDDANTE 300", "#LDFWS 300," + crc("wing.rpkgs") + ",0", "#UPGRADES", "#FCT-ARM9-ERASE 0,8,1",
+                                     "#FCT-ARM9-LOAD 300,0x20000,1", "#LDMF 300," + crc("karaf.tar.gz") + ",0", "#LDMFS 300," + crc("karafs.tgz") + ",0",
+                                     "#MKDIR HTTP", "#LOAD HTTP/index.html,1000", "#LOAD-DONE" },
+                             run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?"));
                 Assert.Equal("5", run.Messages(EVENT_STATUS.PROGRESS_BAR_MAX).Last());
                 foreach (var stored in new[] { "LDFW", "LDFPGA", "keys.kbd", "LDDANTE", "LDFWS", "FCT-ARM9-LOAD", "LDMF", "LDMFS", "HTTP/index.html" }
                                            .Zip(files.Values))

@@ -405,6 +405,7 @@ namespace SolvaRio
                 fileToSend = 0;
                 _isLoadDoneSend = false;
                 fsformat = false;
+                errorOcurred = false;
                 _isUploadFWAndRestart = false;
                 sleepBetweenFilesTimeSec = -1;
 
@@ -479,7 +480,7 @@ namespace SolvaRio
 
                 FormatFileSystem();
 
-                if (bSendFile)
+                if (bSendFile && !errorOcurred)
                 {
                     SendFile();
                 }
@@ -794,7 +795,7 @@ namespace SolvaRio
                 }
 
                 bForce = (Force == true) ? 0 : 1;
-                loadCmd = CreateLoadFileParam(uploadFileName, type, fileSize, icrc);
+                loadCmd = CreateLoadFileParam(uploadFileName, type, fileSize, icrc, bForce);
                 System.Diagnostics.Debug.WriteLine(loadCmd);
                 Utils.writeToLogFile("Send Command :" + loadCmd);
                 ans = currentConnection.SendWaitResponse(loadCmd, "READY\r", 60);
@@ -992,15 +993,16 @@ namespace SolvaRio
         /// <param name="type">File type.</param>
         /// <param name="fileSize">File size.</param>
         /// <param name="icrc">File CRC.</param>
+        /// <param name="bForce">Force flag.</param>
         /// <returns>LOAD command.</returns>
-        private string CreateLoadFileParam(string uploadFileName, kPacketReader.FileType type, int fileSize, int icrc)
+        private string CreateLoadFileParam(string uploadFileName, kPacketReader.FileType type, int fileSize, int icrc, int bForce)
         {
             string loadCmd = "";
             switch (type)
             {
                 case kPacketReader.FileType.FPGA:
                     sendedCommand = "LDFPGA";
-                    loadCmd = "#LDFPGA " + fileSize + "," + icrc + ",1," + force + "\r";
+                    loadCmd = "#LDFPGA " + fileSize + "," + icrc + ",1," + bForce + "\r";
                     break;
 
                 case kPacketReader.FileType.DANTE:
@@ -1029,7 +1031,7 @@ namespace SolvaRio
 
                 case kPacketReader.FileType.RPKGS:
                     sendedCommand = "LDFWS";
-                    loadCmd = "#LDFWS " + fileSize + "," + icrc + "," + force + "\r";
+                    loadCmd = "#LDFWS " + fileSize + "," + icrc + "," + bForce + "\r";
                     needToReset = false;
                     timeToWaitOnFinalize = 30;
                     break;
@@ -1052,7 +1054,7 @@ namespace SolvaRio
 
                 case kPacketReader.FileType.KARF:
                     sendedCommand = "LDMF";
-                    loadCmd = "#LDMF " + fileSize + "," + icrc + "," + force + "\r";
+                    loadCmd = "#LDMF " + fileSize + "," + icrc + "," + bForce + "\r";
                     needToReset = false;
                     timeToWaitOnFinalize = 90;
                     break;
@@ -1060,7 +1062,7 @@ namespace SolvaRio
                 case kPacketReader.FileType.KARFS:
 
                     sendedCommand = "LDMFS";
-                    loadCmd = "#LDMFS " + fileSize + "," + icrc + "," + force + "\r";
+                    loadCmd = "#LDMFS " + fileSize + "," + icrc + "," + bForce + "\r";
                     needToReset = false;
                     break;
 
@@ -1298,6 +1300,7 @@ namespace SolvaRio
                 string respFs = currentConnection.SendWaitResponse("#format\r", 60);
                 if (respFs.Contains("ERR"))
                 {
+                    errorOcurred = true;
                     eventHasOcurred(EVENT_STATUS.GENERAL_ERROR, "Error formatting file system.");
                     return;
                 }

@@ -46,6 +46,11 @@ namespace Device
         public int TcpPort { get; private set; }
 
         /// <summary>
+        /// Name of a command that the device answers with an error, as one that can't carry it out.
+        /// </summary>
+        public string FailingCommand { get; set; }
+
+        /// <summary>
         /// Every command received, in order, as it came without its "\r".
         /// </summary>
         public string[] Commands
@@ -235,6 +240,10 @@ namespace Device
                 else if (text == "MEM-ARCH?")
                 {
                     Reply(id, "MEM-ARCH " + _device._memArch);
+                }
+                else if (name == _device.FailingCommand)
+                {
+                    Reply(id, text + " ERR 001");
                 }
                 else if (LOAD_COMMANDS.Contains(name))
                 {
