@@ -164,10 +164,10 @@ namespace SolvaRio
             {
                 if (!this.ReceivedLoadOk(receivedMsg) && (!string.IsNullOrWhiteSpace(receivedMsg) && (receivedMsg.ToUpper().Contains("LOAD ") && receivedMsg.ToUpper().Contains(" OK"))))
                 {
-                    string[] strArray = receivedMsg.Split(new string[] { "LOAD " }, StringSplitOptions.None)[1].Replace("OK", string.Empty).Trim().Split(new char[] { ',' });
-                    this._slotNum = int.Parse(strArray[0]);
-                    this._index = int.Parse(strArray[1]);
-                    this._total = int.Parse(strArray[2]);
+                    string[] loadProgress = receivedMsg.Split(new string[] { "LOAD " }, StringSplitOptions.None)[1].Replace("OK", string.Empty).Trim().Split(new char[] { ',' });
+                    this._slotNum = int.Parse(loadProgress[0]);
+                    this._index = int.Parse(loadProgress[1]);
+                    this._total = int.Parse(loadProgress[2]);
                     this.EventHasOcurred?.Invoke(EVENT_STATUS.FORMATING_FILE_SYSTEM_PROGRESS, this._index + "/" + this._total);
 
                     this._tmrTimeOut.Stop();
@@ -181,15 +181,15 @@ namespace SolvaRio
 
         private bool FinishIfReceivedLoadOk(Connection currentConnection, bool isLastFile)
         {
-            bool flag = false;
+            bool finished = false;
             string receivedMsg = Encoding.ASCII.GetString(currentConnection.ReceivedBytes);
             if (this.ReceivedLoadOk(receivedMsg))
             {
                 this._receivedLoadOk = true;
                 this.Finish(isLastFile);
-                flag = true;
+                finished = true;
             }
-            return flag;
+            return finished;
         }
     }
 }

@@ -23,24 +23,24 @@ namespace SolvaRio
 
         public bool IsNeedUploadFWAndRestart(Connection currentConnection)
         {
-            bool flag = false;
+            bool result = false;
             try
             {
                 string str = "#MEM-ARCH?\r";
                 string expected = "0";
                 int waitSec = 60;
-                string str2 = currentConnection.SendWaitResponse(str, expected, (long) waitSec);
-                flag = (!string.IsNullOrWhiteSpace(str2) && !str2.ToUpper().Contains("ERR")) ? str2.ToUpper().Contains("MEM-ARCH 0") : true;
+                string response = currentConnection.SendWaitResponse(str, expected, (long) waitSec);
+                result = (!string.IsNullOrWhiteSpace(response) && !response.ToUpper().Contains("ERR")) ? response.ToUpper().Contains("MEM-ARCH 0") : true;
             }
             catch (Exception)
             {
             }
-            return flag;
+            return result;
         }
 
         private bool TryConnectAfterRestart(Connection currentConnection)
         {
-            bool flag = false;
+            bool connected = false;
             currentConnection.Disconnect();
             for (int i = 0; i <= 20; i++)
             {
@@ -53,28 +53,28 @@ namespace SolvaRio
                     {
                         if (currentConnection.isSecure() && (currentConnection.LoginParam != null))
                         {
-                            string str2 = currentConnection.SendCommandWaitResponse("LOGIN", currentConnection.LoginParam, false, false);
-                            if (!string.IsNullOrWhiteSpace(str2) && str2.Contains("OK"))
+                            string loginResponse = currentConnection.SendCommandWaitResponse("LOGIN", currentConnection.LoginParam, false, false);
+                            if (!string.IsNullOrWhiteSpace(loginResponse) && loginResponse.Contains("OK"))
                             {
-                                flag = true;
+                                connected = true;
                             }
                         }
                         else
                         {
-                            flag = true;
+                            connected = true;
                         }
                     }
                 }
                 catch (Exception)
                 {
                 }
-                if (flag)
+                if (connected)
                 {
                     break;
                 }
                 currentConnection.Disconnect();
             }
-            return flag;
+            return connected;
         }
     }
 }

@@ -14,22 +14,22 @@ namespace SolvaRio
 
         public static bool IsWaitAndHandshakeAfterUploadingDevice(string modelName)
         {
-            bool flag = false;
+            bool result = false;
             if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitAndHandshakeAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
             {
-                flag = true;
+                result = true;
             }
-            return flag;
+            return result;
         }
 
         public static bool IsWaitToUpgradeOKAfterUploadingDevice(string modelName)
         {
-            bool flag = false;
+            bool result = false;
             if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitToUpgradeOKAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
             {
-                flag = true;
+                result = true;
             }
-            return flag;
+            return result;
         }
 
         public static void IsolatedStorageSet(string path, string value)
@@ -50,7 +50,7 @@ namespace SolvaRio
 
         public static string IsolatedStorageGet(string path)
         {
-            string str;
+            string value;
             try
             {
                 StringBuilder sb = new StringBuilder();
@@ -67,24 +67,24 @@ namespace SolvaRio
                     }
                     reader.Close();
                 }
-                str = sb.ToString();
+                value = sb.ToString();
             }
             catch (Exception)
             {
-                str = string.Empty;
+                value = string.Empty;
             }
-            return str;
+            return value;
         }
 
         public static string GetFileNameWithDeviceSubderictory(string fileName)
         {
-            string str = fileName;
+            string deviceFileName = fileName;
             if (fileName.Contains("\\"))
             {
-                string[] source = fileName.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-                str = Enumerable.LastOrDefault<string>(source);
+                string[] pathParts = fileName.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                deviceFileName = Enumerable.LastOrDefault<string>(pathParts);
             }
-            return str;
+            return deviceFileName;
         }
     }
 }
