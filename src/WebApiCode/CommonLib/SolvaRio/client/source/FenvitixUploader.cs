@@ -27,7 +27,7 @@ namespace SolvaRio
         {
             this._currentConnection = currentConnection;
             this._sendedCommand = sendedCommand;
-            Thread.Sleep(TimeSpan.FromSeconds(1.0));
+            Thread.Sleep(TimeSpan.FromSeconds(1));
             if (!this.FinishIfReceivedLoadOk(currentConnection, isLastFile))
             {
                 this.EventHasOcurred?.Invoke(EVENT_STATUS.FORMATING_FILE_SYSTEM_START, string.Empty);
@@ -41,7 +41,7 @@ namespace SolvaRio
                 this._total = 1;
 
                 this._currentConnection.ReceivedEvent += new EventHandler(this.OnReceivedEvent);
-                Thread.Sleep(TimeSpan.FromMilliseconds(20000.0));
+                Thread.Sleep(TimeSpan.FromMilliseconds(20000));
                 if (!this.FinishIfReceivedLoadOk(currentConnection, isLastFile))
                 {
                     bool isTimout = false;
@@ -57,7 +57,7 @@ namespace SolvaRio
                     this._tmrTimeOut.Start();
                     while ((this._index < this._total) && !isTimout)
                     {
-                        for (int i = 0; i < 0x19; i++)
+                        for (int i = 0; i < 25; i++)
                         {
                             if (this._finished)
                             {
@@ -83,7 +83,7 @@ namespace SolvaRio
                                 if (!this._receivedErr6)
                                 {
                                     this._currentConnection.Disconnect();
-                                    Thread.Sleep(TimeSpan.FromMilliseconds(500.0));
+                                    Thread.Sleep(TimeSpan.FromMilliseconds(500));
                                     this._currentConnection.Connect();
                                     string str = this._currentConnection.SendWaitResponse("#\r", 60L);
                                 }
@@ -91,7 +91,7 @@ namespace SolvaRio
                             catch (Exception)
                             {
                             }
-                            Thread.Sleep(TimeSpan.FromSeconds(5.0));
+                            Thread.Sleep(TimeSpan.FromSeconds(5));
                         }
                     }
                     if (!this._receivedLoadOk)

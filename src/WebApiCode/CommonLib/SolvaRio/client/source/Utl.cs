@@ -15,7 +15,7 @@ namespace SolvaRio
         public static bool IsWaitAndHandshakeAfterUploadingDevice(string modelName)
         {
             bool result = false;
-            if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitAndHandshakeAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
+            if (!string.IsNullOrWhiteSpace(modelName) && _waitAndHandshakeAfterUploadingDeices.Any(x => x.ToUpper() == modelName.ToUpper()))
             {
                 result = true;
             }
@@ -25,7 +25,7 @@ namespace SolvaRio
         public static bool IsWaitToUpgradeOKAfterUploadingDevice(string modelName)
         {
             bool result = false;
-            if (!string.IsNullOrWhiteSpace(modelName) && Enumerable.Any<string>(_waitToUpgradeOKAfterUploadingDeices, x => x.ToUpper() == modelName.ToUpper()))
+            if (!string.IsNullOrWhiteSpace(modelName) && _waitToUpgradeOKAfterUploadingDeices.Any(x => x.ToUpper() == modelName.ToUpper()))
             {
                 result = true;
             }
@@ -82,7 +82,7 @@ namespace SolvaRio
             if (fileName.Contains("\\"))
             {
                 string[] pathParts = fileName.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-                deviceFileName = Enumerable.LastOrDefault<string>(pathParts);
+                deviceFileName = pathParts.LastOrDefault();
             }
             return deviceFileName;
         }
