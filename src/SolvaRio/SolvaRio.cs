@@ -563,7 +563,6 @@ namespace SolvaRio
         public void SetConnection(Connection connection)
         {
             currentConnection = connection;
-            string x = currentConnection.GetType().FullName.ToString();
             SetPacketSize();
             ApplyAdvancedParams();
             currentConnection.FilePacketWasSend += connect_FilePacketWasSend;
@@ -785,7 +784,7 @@ namespace SolvaRio
                     }
                     eventHasOcurred(EVENT_STATUS.ERASING_START);
                     Utils.writeToLogFile("Erasing ARM9...");
-                    string respForErase = currentConnection.SendWaitResponse(loadCmd, 600);
+                    currentConnection.SendWaitResponse(loadCmd, 600);
                     eventHasOcurred(EVENT_STATUS.ERASING_FINISH);
                 }
 
@@ -1207,7 +1206,7 @@ namespace SolvaRio
                         }
                     }
 
-                    (((ConnectionSerial)currentConnection) as ConnectionSerial).PacketSize = packetSize;
+                    ((ConnectionSerial)currentConnection).PacketSize = packetSize;
                 }
                 else if (conType == CONNECTION_TYPE.UDP)   //For UDP Use always an allow value.
                 {
@@ -1259,7 +1258,7 @@ namespace SolvaRio
             }
             else // Fallback when the connection has no params.
             {
-                string typeCon = currentConnection.GetType().FullName.ToString();
+                string typeCon = currentConnection.GetType().FullName;
 
                 if (typeCon == "KComm.Connections.ConnectionUDP")
                 {

@@ -85,7 +85,7 @@ namespace SolvaRio
                                     this._currentConnection.Disconnect();
                                     Thread.Sleep(TimeSpan.FromMilliseconds(500));
                                     this._currentConnection.Connect();
-                                    string str = this._currentConnection.SendWaitResponse("#\r", 60L);
+                                    this._currentConnection.SendWaitResponse("#\r", 60);
                                 }
                             }
                             catch (Exception)

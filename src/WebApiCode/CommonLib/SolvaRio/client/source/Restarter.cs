@@ -15,7 +15,7 @@ namespace SolvaRio
             {
                 this.EventHasOcurred?.Invoke(EVENT_STATUS.SAVING_FILE_SYSTEM_START, string.Empty);
 
-                string str = currentConnection.SendWaitResponse("#RESET\r");
+                currentConnection.SendWaitResponse("#RESET\r");
                 this.TryConnectAfterRestart(currentConnection);
                 this.EventHasOcurred?.Invoke(EVENT_STATUS.SAVING_FILE_SYSTEM_FINISH, string.Empty);
             }
@@ -26,10 +26,7 @@ namespace SolvaRio
             bool result = false;
             try
             {
-                string str = "#MEM-ARCH?\r";
-                string expected = "0";
-                int waitSec = 60;
-                string response = currentConnection.SendWaitResponse(str, expected, (long) waitSec);
+                string response = currentConnection.SendWaitResponse("#MEM-ARCH?\r", "0", 60);
                 result = (!string.IsNullOrWhiteSpace(response) && !response.ToUpper().Contains("ERR")) ? response.ToUpper().Contains("MEM-ARCH 0") : true;
             }
             catch (Exception)
@@ -45,7 +42,6 @@ namespace SolvaRio
             for (int i = 0; i <= 20; i++)
             {
                 Thread.Sleep(2000);
-                string str = string.Empty;
                 try
                 {
                     currentConnection.Connect();
