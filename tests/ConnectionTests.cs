@@ -12,7 +12,7 @@ namespace SolvaRio.Tests
     using static SolvaRio;
 
     /// <summary>
-    /// Jobs 1, 2, 9 and 10: opening, handing in and closing connections, and the refusals.
+    /// Opening, handing in and closing connections, and the refusals.
     /// </summary>
     public class ConnectionTests
     {
@@ -34,7 +34,7 @@ namespace SolvaRio.Tests
             {
                 ConnectionTCP tcp = new ConnectionTCP();
                 tcp.addConnectionParams(new ConnectionParamsTCP { ipAddress = IPAddress.Loopback, port = run.Device.TcpPort, connection_type = CONNECTION_TYPE.TCP });
-                AssertUploads(run, tcp, "job2-tcp.txt", 150);
+                AssertUploads(run, tcp, "over-tcp.txt", 150);
 
                 // A pty linked to the device's TCP port is a serial line.
                 string tty = Path.Combine(run.Folder, "tty");
@@ -43,7 +43,7 @@ namespace SolvaRio.Tests
                     Assert.True(SpinWait.SpinUntil(() => File.Exists(tty), TimeSpan.FromSeconds(10)));
                     ConnectionSerial serial = new ConnectionSerial();
                     serial.addConnectionParams(new ConnectionParamsSerial { portName = tty, connection_type = CONNECTION_TYPE.SERIAL });
-                    AssertUploads(run, serial, "job2-serial.txt", 50);
+                    AssertUploads(run, serial, "over-serial.txt", 50);
                     socat.Kill();
                 }
             }
@@ -70,14 +70,14 @@ namespace SolvaRio.Tests
         {
             using (UploadRun run = new UploadRun())
             {
-                UploadRun.MakeFile("job10.txt", 10);
+                UploadRun.MakeFile("refused.txt", 10);
                 run.Uploader.unitConnected = false;
-                Assert.Equal(EVENT_STATUS.NO_CONNECTION, run.Upload("job10.txt").Key);
+                Assert.Equal(EVENT_STATUS.NO_CONNECTION, run.Upload("refused.txt").Key);
 
                 run.Device.Dispose();
                 run.Uploader.unitConnected = true;
                 run.Uploader.SetNewConnection("127.0.0.1", run.Device.UdpPort);
-                Assert.Equal(EVENT_STATUS.CONNECTION_LOST, run.Upload("job10.txt").Key);
+                Assert.Equal(EVENT_STATUS.CONNECTION_LOST, run.Upload("refused.txt").Key);
                 Assert.Empty(run.Device.Commands);
             }
         }

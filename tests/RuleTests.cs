@@ -10,7 +10,7 @@ namespace SolvaRio.Tests
     using static SolvaRio;
 
     /// <summary>
-    /// Jobs 11 to 13 and the model check: the rules that the uploads rest on.
+    /// The rules that the uploads rest on: packet sizes, model checks and Utl.
     /// </summary>
     public class RuleTests
     {
@@ -18,8 +18,8 @@ namespace SolvaRio.Tests
         public void GetCalculatedPacketSize_FollowsConnectionTypeAndWhatOverridesIt()
         {
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "a.txt", new byte[1] } };
-            UploadRun.MakePackage("job11-size.kpt", "models=VS-42UT\nfile=a.txt,UNKNOWN\npacket_size=200\n", "SERIAL.PacketSize=20\n", files);
-            UploadRun.MakePackage("job11-udp.kpt", "models=VS-42UT\nfile=a.txt,UNKNOWN\npacket_size=200\n", "UDP.PacketSize=64\n", files);
+            UploadRun.MakePackage("packet-size.kpt", "models=VS-42UT\nfile=a.txt,UNKNOWN\npacket_size=200\n", "SERIAL.PacketSize=20\n", files);
+            UploadRun.MakePackage("udp-packet-size.kpt", "models=VS-42UT\nfile=a.txt,UNKNOWN\npacket_size=200\n", "UDP.PacketSize=64\n", files);
 
             Assert.Equal(150, PacketSize(CONNECTION_TYPE.UDP, 3));
             Assert.Equal(150, PacketSize(CONNECTION_TYPE.TCP, 3));
@@ -30,9 +30,9 @@ namespace SolvaRio.Tests
             Assert.Equal(512, PacketSize(CONNECTION_TYPE.TCP, 3, x => x.WaitToUpgradeOKAfterUploading = true));
             Assert.Equal(150, PacketSize(CONNECTION_TYPE.SERIAL, 3, x => x.WaitToUpgradeOKAfterUploading = true));
             Assert.Equal(100, PacketSize(CONNECTION_TYPE.UDP, 3, x => { x.knetDependent = true; x.knetId = 2; x.WaitToUpgradeOKAfterUploading = true; }));
-            Assert.Equal(200, PacketSize(CONNECTION_TYPE.TCP, 3, x => x.FileName = "job11-size.kpt"));
-            Assert.Equal(64, PacketSize(CONNECTION_TYPE.UDP, 3, x => x.FileName = "job11-udp.kpt"));
-            Assert.Equal(20, PacketSize(CONNECTION_TYPE.SERIAL, 3, x => x.FileName = "job11-size.kpt"));
+            Assert.Equal(200, PacketSize(CONNECTION_TYPE.TCP, 3, x => x.FileName = "packet-size.kpt"));
+            Assert.Equal(64, PacketSize(CONNECTION_TYPE.UDP, 3, x => x.FileName = "udp-packet-size.kpt"));
+            Assert.Equal(20, PacketSize(CONNECTION_TYPE.SERIAL, 3, x => x.FileName = "packet-size.kpt"));
         }
 
         [Fact]
@@ -41,13 +41,13 @@ namespace SolvaRio.Tests
             using (UploadRun run = new UploadRun())
             {
                 run.Uploader.SetNewConnection("127.0.0.1", run.Device.UdpPort);
-                byte[] fpga = UploadRun.MakeFile("RC-6_job.fpga", 300);
-                UploadRun.MakeFile("VS-88UT_job.keyboard", 10);
+                byte[] fpga = UploadRun.MakeFile("RC-6_board.fpga", 300);
+                UploadRun.MakeFile("VS-88UT_keys.keyboard", 10);
 
                 run.Uploader.connectedModelName = "RC-6-EU";
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("RC-6_job.fpga").Key);
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("RC-6_board.fpga").Key);
                 run.Uploader.connectedModelName = "VS-42UT";
-                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("VS-88UT_job.keyboard").Key);
+                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("VS-88UT_keys.keyboard").Key);
 
                 Assert.Equal(fpga, run.Stored("LDFPGA"));
                 Assert.DoesNotContain(run.Device.Commands, x => x.StartsWith("#LDKB"));
@@ -57,8 +57,8 @@ namespace SolvaRio.Tests
         [Fact]
         public void IsValidFwByModel_ReadsThePackagesModels()
         {
-            UploadRun.MakePackage("job12.kpt", "models=VS-1616D,VS-3232D\n", null, new Dictionary<string, byte[]>());
-            SolvaRio uploader = new SolvaRio { FileName = "job12.kpt", WorkDirectory = "job12" };
+            UploadRun.MakePackage("models.kpt", "models=VS-1616D,VS-3232D\n", null, new Dictionary<string, byte[]>());
+            SolvaRio uploader = new SolvaRio { FileName = "models.kpt", WorkDirectory = "models" };
 
             uploader.connectedModelName = "vs-3232d";
             Assert.True(uploader.IsValidFwByModel());
@@ -75,8 +75,8 @@ namespace SolvaRio.Tests
             Assert.False(Utl.IsWaitToUpgradeOKAfterUploadingDevice("VS-1616D"));
 
             string value = Guid.NewGuid().ToString();
-            Utl.IsolatedStorageSet("job13.txt", value);
-            Assert.Equal(value, Utl.IsolatedStorageGet("job13.txt"));
+            Utl.IsolatedStorageSet("setting.txt", value);
+            Assert.Equal(value, Utl.IsolatedStorageGet("setting.txt"));
 
             Assert.Equal("HTTP/index.html", Utl.GetFileNameWithDeviceSubderictory("C:\\work\\kpt_temp\\HTTP/index.html"));
             Assert.Equal("index.html", Utl.GetFileNameWithDeviceSubderictory("index.html"));
@@ -102,7 +102,7 @@ namespace SolvaRio.Tests
             }
             connection.protocol = new Protocol3000(false) { protocol_ver_mayor = protocolVersion };
 
-            SolvaRio uploader = new SolvaRio { WorkDirectory = "job11" };
+            SolvaRio uploader = new SolvaRio { WorkDirectory = "packet-size" };
             set?.Invoke(uploader);
             uploader.SetConnection(connection);
             return uploader.GetCalculatedPacketSize();

@@ -9,7 +9,7 @@ namespace SolvaRio.Tests
     using static SolvaRio;
 
     /// <summary>
-    /// Jobs 3 and 4: uploading one file, and a package.
+    /// Uploading one file, and a package.
     /// </summary>
     public class UploadTests
     {
@@ -20,30 +20,30 @@ namespace SolvaRio.Tests
             {
                 run.Uploader.connectedModelName = "VS-42UT";
                 run.Uploader.SetNewConnection("127.0.0.1", run.Device.UdpPort);
-                byte[] firmware = UploadRun.MakeFile("VS_42UT_job3.fwh", 2000);
-                byte[] linux = UploadRun.MakeFile("job3.bin", 400);
-                byte[] other = UploadRun.MakeFile("job3.txt", 700);
-                UploadRun.MakeFile("VS-88UT_job3.fwh", 100);
+                byte[] firmware = UploadRun.MakeFile("VS_42UT_firmware.fwh", 2000);
+                byte[] linux = UploadRun.MakeFile("linux.bin", 400);
+                byte[] other = UploadRun.MakeFile("notes.txt", 700);
+                UploadRun.MakeFile("VS-88UT_firmware.fwh", 100);
 
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("VS_42UT_job3.fwh").Key);
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job3.bin").Key);
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job3.txt").Key);
-                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("VS-88UT_job3.fwh").Key);
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("VS_42UT_firmware.fwh").Key);
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("linux.bin").Key);
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("notes.txt").Key);
+                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("VS-88UT_firmware.fwh").Key);
 
                 Assert.Equal(firmware, run.Stored("LDFW"));
                 Assert.Equal(linux, run.Stored("FCT-ARM9-LOAD"));
-                Assert.Equal(other, run.Stored("job3.txt"));
-                Assert.Equal(new[] { "#LDFW 2000", "#UPGRADE", "#FCT-ARM9-ERASE", "#FCT-ARM9-LOAD 400", "#LOAD job3.txt,700" },
+                Assert.Equal(other, run.Stored("notes.txt"));
+                Assert.Equal(new[] { "#LDFW 2000", "#UPGRADE", "#FCT-ARM9-ERASE", "#FCT-ARM9-LOAD 400", "#LOAD notes.txt,700" },
                              run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?"));
 
                 // A file system that the device fails to format gets no file; the next upload formats it again.
                 run.Uploader.ForceFormat = true;
                 run.Device.FailingCommand = "format";
-                Assert.Equal("Error formatting file system.", run.Upload("job3.txt").Value);
+                Assert.Equal("Error formatting file system.", run.Upload("notes.txt").Value);
                 Assert.Equal("#format", run.Device.Commands.Last());
                 run.Device.FailingCommand = null;
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job3.txt").Key);
-                Assert.Equal(new[] { "#format", "#LOAD job3.txt,700" }, run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?").TakeLast(2));
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("notes.txt").Key);
+                Assert.Equal(new[] { "#format", "#LOAD notes.txt,700" }, run.Device.Commands.Where(x => x != "#" && x != "#PROT-VER?").TakeLast(2));
             }
         }
 
@@ -62,13 +62,13 @@ namespace SolvaRio.Tests
                                 "file=VS-1616D.fwh,RPKG\nfile=main.fpga,FPGA\nfile=keys.kbd,KEYBOARD\nfile=audio.dnt,DANTE\nfile=wing.rpkgs,RPKGS\n" +
                                 "file=linux.img,ARM9\nfile=karaf.tar.gz,KARF\nfile=karafs.tgz,KARFS\nfile=HTTP/index.html,UNKNOWN\n" +
                                 "erase=linux.img,0,8,1\nload=linux.img,300,0x20000,1\n";
-                UploadRun.MakePackage("job4-other.kpt", "models=VS-3232D\nfile=main.fpga,FPGA\n", null, files);
-                UploadRun.MakePackage("job4-avoid.kpt", packet, "UDP.AvoidUploading=1\n", files);
-                UploadRun.MakePackage("job4.kpt", packet, null, files);
+                UploadRun.MakePackage("other-model.kpt", "models=VS-3232D\nfile=main.fpga,FPGA\n", null, files);
+                UploadRun.MakePackage("avoid-udp.kpt", packet, "UDP.AvoidUploading=1\n", files);
+                UploadRun.MakePackage("package.kpt", packet, null, files);
 
-                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("job4-other.kpt").Key);
-                Assert.Equal("This Firmware cannot be uploaded with this type of Connection", run.Upload("job4-avoid.kpt").Value);
-                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("job4.kpt").Key);
+                Assert.Equal(EVENT_STATUS.GENERAL_ERROR, run.Upload("other-model.kpt").Key);
+                Assert.Equal("This Firmware cannot be uploaded with this type of Connection", run.Upload("avoid-udp.kpt").Value);
+                Assert.Equal(EVENT_STATUS.UPLOAD_OK, run.Upload("package.kpt").Key);
 
                 Assert.Equal(new[] { "#format", "#LDFW 300", "#UPGRADE", "#LDFPGA 300," + crc("main.fpga") + ",1,0", "#LDKB keys.kbd,300", "#UPGRADE",
                                      "#LDDANTE 300", "#LDFWS 300," + crc("wing.rpkgs") + ",0", "#UPGRADES", "#FCT-ARM9-ERASE 0,8,1",
